@@ -62,8 +62,9 @@ class LinuxService
 
         Console.CancelKeyPress += async (sender, e) =>
         {
-            running = false;
+            e.Cancel = true;
             await OnShutdown();
+            running = false;
         };
 
         sigtermRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
@@ -102,7 +103,7 @@ class LinuxService
     {
         try
         {
-            string[] lines = File.ReadAllText("/proc/net/route").Split('\n');
+            string[] lines = File.ReadAllText("/proc/net/route").Split('\n', StringSplitOptions.RemoveEmptyEntries);
             return lines.Length > 1;
         }
         catch (Exception)
