@@ -69,12 +69,12 @@ class LinuxService
 
         sigtermRegistration = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
         {
-            running = false;
             try
             {
                 SendPayload(new Dictionary<string, string> { { "event", "service stopped" } }).Wait(TimeSpan.FromSeconds(5));
             }
             catch (Exception) { }
+            running = false;
         });
 
         LoadConfiguration();
