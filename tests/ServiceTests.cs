@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
-using System.Threading;
 using Xunit;
 
 // One run of the service: --set-token, then a start against a server that knows the token.
