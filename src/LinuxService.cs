@@ -57,6 +57,8 @@ class LinuxService
             return;
         }
 
+        LoadConfiguration();
+
         if (isLoggingEnabled)
             Console.WriteLine("Service starting...");
 
@@ -76,8 +78,6 @@ class LinuxService
             catch (Exception) { }
             running = false;
         });
-
-        LoadConfiguration();
 
         if (isLoggingEnabled)
         {
@@ -133,7 +133,6 @@ class LinuxService
             if (identificationDone && basicHardwareDetailsSent && !externalDetailsSent)
             {
                 await SendExternalDetails();
-                externalDetailsSent = true;
             }
             if (isNetworkAvailable && bootMessageSent)
             {
@@ -235,7 +234,7 @@ class LinuxService
 
     static async Task SendExternalDetails()
     {
-        await SendPayload(new Dictionary<string, string>
+        string response = await SendPayload(new Dictionary<string, string>
         {
             { "event", "external" },
             { "ips", GetIPAddresses() },
@@ -245,6 +244,9 @@ class LinuxService
             { "printers", GetPrinters() },
             { "monitors", GetMonitors() }
         });
+
+        if (response == "OK")
+            externalDetailsSent = true;
     }
 
     static async Task SendHeartbeat()
@@ -526,7 +528,7 @@ class LinuxService
 
     static string GetOSVersion()
     {
-        return File.ReadAllText("/etc/os-release").Split('\n')[0].Replace("PRETTY_NAME=", "").Replace("\"", "");
+        return (Array.Find(File.ReadAllLines("/etc/os-release"), line => line.StartsWith("PRETTY_NAME=")) ?? "").Replace("PRETTY_NAME=", "").Replace("\"", "");
     }
 
     static string GetCPUInfo()
@@ -868,7 +870,7 @@ class LinuxService
                     StartInfo = new ProcessStartInfo
                     {
                         FileName = "bash",
-                        Arguments = "-c \"journalctl -f -t sshd -o cat\"",
+                        Arguments = "-c \"journalctl -f -n 0 -t sshd -o cat\"",
                         RedirectStandardOutput = true,
                         UseShellExecute = false,
                         CreateNoWindow = true
@@ -903,7 +905,7 @@ class LinuxService
         {
             "Disconnected from user\\s+(\\S+)",
             "session closed for user\\s+(\\S+)",
-            "Connection closed by (?:authenticating user\\s+)?(\\S+)",
+            "Connection closed by authenticating user\\s+(\\S+)",
             "for\\s+(?:invalid user\\s+)?(\\S+)\\s+from",
             "user\\s+(\\S+)"
         };
@@ -960,7 +962,7 @@ class LinuxService
         Dictionary<string, SessionState> sessions = new Dictionary<string, SessionState>();
         try
         {
-            Process listProcess = new Process
+            using Process listProcess = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -974,6 +976,8 @@ class LinuxService
             listProcess.Start();
             string output = listProcess.StandardOutput.ReadToEnd();
             listProcess.WaitForExit();
+            if (listProcess.ExitCode != 0)
+                return previousSessions;
 
             string[] lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
             foreach (string line in lines)
@@ -984,7 +988,7 @@ class LinuxService
                     string sessionId = parts[0];
                     if (!Regex.IsMatch(sessionId, "^[A-Za-z0-9_-]+$"))
                         continue;
-                    Process showProcess = new Process
+                    using Process showProcess = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -1012,7 +1016,7 @@ class LinuxService
                 }
             }
         }
-        catch (Exception) { }
+        catch (Exception) { return previousSessions; }
         return sessions;
     }
 }

@@ -5,7 +5,8 @@ using System.IO;
 using System.Text.Json;
 using Xunit;
 
-// One run of the service: --set-token, then a start against a server that knows the token.
+// One run of the service: --set-token, then a start against a server that knows the
+// token and fails the first external post.
 public sealed class ReportingRun : IDisposable
 {
     public const string Token = "token-of-this-run";
@@ -16,7 +17,7 @@ public sealed class ReportingRun : IDisposable
     public ReportingRun()
     {
         string url = "http://127.0.0.1:" + Harness.FreePort();
-        Server = Harness.StartServer(url, Token);
+        Server = Harness.StartServer(url, Token, fail: "external");
         Folder = Harness.ServiceFolder(url, channel: "test-channel");
         Process setToken = Process.Start("dotnet", Path.Combine(Folder, "LinuxService.dll") + " --set-token " + Token);
         setToken.WaitForExit();
@@ -69,9 +70,10 @@ public class ReportingTests : IClassFixture<ReportingRun>
     }
 
     [Fact]
-    public void ExternalInventory()
+    public void ExternalInventoryIsSentAgainAfterAFailedPost()
     {
-        string external = run.Server.WaitFor("external ");
+        run.Server.WaitFor("failed external ");
+        string external = run.Server.WaitFor("external ", 90);
         Assert.Contains(" ips=", external);
         Assert.Contains(" dns=", external);
         Assert.Contains(" accounts=[", external);
@@ -140,11 +142,12 @@ public class NetworkLossTests
 public class SshTests
 {
     [Fact]
-    public void SshLoginAndLogoutFromJournal()
+    public void SshLoginAndLogoutFromJournalButNoneFromBeforeTheStart()
     {
         string user = "ssh" + Guid.NewGuid().ToString("N").Substring(0, 8);
         string url = "http://127.0.0.1:" + Harness.FreePort();
         using Started server = Harness.StartServer(url);
+        Journal("Accepted password for " + user + "-before from 127.0.0.1 port 50021 ssh2");
         using Started service = Harness.StartService(Harness.ServiceFolder(url));
         server.WaitFor("heartbeat ");
 
@@ -152,6 +155,7 @@ public class SshTests
         server.WaitFor("ssh connected description=" + user + " ");
         Journal("Disconnected from user " + user + " 127.0.0.1 port 50022");
         server.WaitFor("ssh disconnected description=" + user + " ");
+        Assert.DoesNotContain(server.Lines, l => l.StartsWith("ssh connected description=" + user + "-before "));
     }
 
     static void Journal(string line)

@@ -3,7 +3,8 @@
 // a new one), ERROR to any post whose token is not the one given with --token,
 // OK otherwise, and prints one line a post: the event, then the other fields as
 // name=value. Given an https address, it serves it with a self-signed certificate
-// that it makes at start.
+// that it makes at start. Given --fail EVENT, it answers the first post of that
+// event with status 500 and prints it as failed EVENT.
 using System;
 using System.Linq;
 using System.Security.Cryptography;
@@ -17,12 +18,14 @@ using Microsoft.Extensions.Logging;
 class MonitoringServer
 {
     static int lastWsid = 0;
+    static string failOnce;
 
     static void Main(string[] args)
     {
         WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         string token = builder.Configuration["token"];
+        failOnce = builder.Configuration["fail"];
 
         if ((builder.Configuration["urls"] ?? "").Contains("https:"))
         {
@@ -33,15 +36,23 @@ class MonitoringServer
         }
 
         WebApplication app = builder.Build();
-        app.MapPost("/", async (HttpRequest request) => Answer(await request.ReadFormAsync(), token));
+        app.MapPost("/", async (HttpRequest request) => Answer(await request.ReadFormAsync(), token, request.HttpContext.Response));
         app.Run();
     }
 
-    static string Answer(IFormCollection form, string token)
+    static string Answer(IFormCollection form, string token, HttpResponse response)
     {
         string eventName = form["event"];
-        Console.WriteLine(eventName + " " + string.Join(" ", form.Where(field => field.Key != "event").Select(field => field.Key + "=" + field.Value)));
+        bool fail = eventName == failOnce;
+        if (fail)
+            failOnce = null;
+        Console.WriteLine((fail ? "failed " : "") + eventName + " " + string.Join(" ", form.Where(field => field.Key != "event").Select(field => field.Key + "=" + field.Value)));
 
+        if (fail)
+        {
+            response.StatusCode = 500;
+            return "";
+        }
         if (!string.IsNullOrEmpty(token) && form["token"] != token)
             return "ERROR";
         if (eventName != "identification")
