@@ -128,7 +128,7 @@ class LinuxService
             }
             if (identificationDone && bootMessageSent && !basicHardwareDetailsSent)
             {
-                await SendBasicEnviromentDetails();
+                await SendBasicEnvironmentDetails();
             }
             if (identificationDone && basicHardwareDetailsSent && !externalDetailsSent)
             {
@@ -204,7 +204,7 @@ class LinuxService
             bootMessageSent = true;
     }
 
-    static async Task SendBasicEnviromentDetails()
+    static async Task SendBasicEnvironmentDetails()
     {
         string response = await SendPayload(new Dictionary<string, string>
         {
@@ -760,14 +760,14 @@ class LinuxService
                     string serial = fields.GetValueOrDefault("SERIAL", "");
                     string name = fields.GetValueOrDefault("NAME", "");
                     long sizeBytes = long.TryParse(fields.GetValueOrDefault("SIZE", "0"), out long s) ? s : 0;
-                    long sizeMb = sizeBytes / 1024 / 1024 / 1024;
+                    long sizeGb = sizeBytes / 1024 / 1024 / 1024;
                     string rota = fields.GetValueOrDefault("ROTA", "1");
                     string interfaceType = rota == "0" ? "4" : "3";
                     drives.Add(new
                     {
                         model = fields.GetValueOrDefault("MODEL", ""),
                         serial = string.IsNullOrEmpty(serial) ? name : serial,
-                        size = sizeMb.ToString(),
+                        size = sizeGb.ToString(),
                         cache = "0",
                         interfaceType = interfaceType
                     });
