@@ -88,7 +88,7 @@ class LinuxService
 
         isNetworkAvailable = CheckNetworkAvailability();
 
-        Task.Run(async () => { await Ticker(); }).ConfigureAwait(false);
+        Task.Run(Ticker);
 
         StartSshMonitor();
         StartSessionMonitor();
@@ -282,7 +282,7 @@ class LinuxService
         payload["wsid"] = wsid;
         payload["token"] = apiToken;
 
-        FormUrlEncodedContent content = new FormUrlEncodedContent(payload!);
+        FormUrlEncodedContent content = new FormUrlEncodedContent(payload);
 
         try
         {
@@ -719,7 +719,7 @@ class LinuxService
                     if (File.Exists(statusFile) && File.ReadAllText(statusFile).Trim() == "connected")
                     {
                         string name = Path.GetFileName(dir);
-                        monitors.Add(new { make = name, @serial = "", model = name, productCode = "", manufactureDate = "" });
+                        monitors.Add(new { make = name, serial = "", model = name, productCode = "", manufactureDate = "" });
                     }
                 }
             }
